@@ -348,6 +348,7 @@ internal class BallRunner : MonoBehaviour
         }
         if (cancelThrow != null) { cancelNext = cancelThrow; cancelThrow = null; }
         if (Input.GetKeyDown(Plugin.GiveKey.Value)) Give();
+        if (Plugin.DebugOn) TestKeys();
         // Backwards, so RemoveAt never skips the next entry. A pending throw is removed before
         // Launch runs, so a launch that throws is logged and dropped, never retried.
         for (int i = pending.Count - 1; i >= 0; i--)
