@@ -49,8 +49,6 @@ namespace FishNet.Object
 
         public NetworkConnection Owner => NetworkObject is var n && n != null ? n.Owner : NetworkConnection.Empty;
 
-        public bool IsOwner => Owner.IsLocalClient;
-
         public virtual void OnStartClient() { }
     }
 }
@@ -87,8 +85,6 @@ namespace FishNet.Managing.Object
     {
         public ushort CollectionId { get; internal set; }
         public abstract void AddObject(NetworkObject networkObject, bool checkForDuplicates = false, bool initializeAdded = true);
-        public abstract int GetObjectCount();
-        public abstract NetworkObject GetObject(bool asServer, int id);
     }
 
     public class SinglePrefabObjects : PrefabObjects
@@ -106,9 +102,5 @@ namespace FishNet.Managing.Object
             }
             prefabs.Add(networkObject);
         }
-
-        public override int GetObjectCount() => prefabs.Count;
-
-        public override NetworkObject GetObject(bool asServer, int id) => prefabs[id];
     }
 }

@@ -25,7 +25,6 @@ public class Object
     internal bool IsDestroyed { get; private set; }
     private static readonly List<Object> doomed = new();
 
-    public int GetInstanceID() => id;
     public override string ToString() => $"{name} ({GetType().Name})";
     public override bool Equals(object other) => ReferenceEquals(this, other);
     public override int GetHashCode() => id;
@@ -254,7 +253,6 @@ public class Component : Object
 public class Behaviour : Component
 {
     public bool enabled { get; set; } = true;
-    public bool isActiveAndEnabled => enabled && gameObject.activeInHierarchy;
 }
 
 public sealed class Coroutine { }
@@ -270,8 +268,6 @@ public class MonoBehaviour : Behaviour
         if (routine.MoveNext()) (routines ??= new()).Add(routine);
         return new Coroutine();
     }
-
-    public void StopAllCoroutines() => routines?.Clear();
 }
 
 public class Transform : Component, IEnumerable
@@ -286,8 +282,6 @@ public class Transform : Component, IEnumerable
 
     public Transform parent { get => Parent; set => SetParent(value); }
     public Transform root => Parent == null ? this : Parent.root;
-    public int childCount => Children.Count;
-    public Transform GetChild(int i) => Children[i];
     public IEnumerator GetEnumerator() => Children.ToArray().GetEnumerator();
 
     public void SetParent(Transform p, bool worldPositionStays = true)
@@ -352,9 +346,6 @@ public class Transform : Component, IEnumerable
         return Unscale(Quaternion.Inverse(localRotation) * (inParent - localPosition));
     }
     private Vector3 Unscale(Vector3 v) => new(v.x / localScale.x, v.y / localScale.y, v.z / localScale.z);
-    public Vector3 TransformDirection(Vector3 d) => rotation * d;
-    public Vector3 InverseTransformDirection(Vector3 d) => Quaternion.Inverse(rotation) * d;
-    public void LookAt(Vector3 target) => rotation = Quaternion.LookRotation(target - position);
     public void Rotate(Vector3 euler) => localRotation *= Quaternion.Euler(euler);
     public void Rotate(Vector3 axis, float angle) => localRotation *= Quaternion.AngleAxis(angle, axis);
 }

@@ -20,7 +20,6 @@ namespace UnityEngine
 
         /// <summary>True during the frame after the host pressed the key.</summary>
         public static bool GetKeyDown(KeyCode key) => down.Contains(key);
-        public static bool GetKey(KeyCode key) => down.Contains(key);
 
         /// <summary>The host presses a key for the next frame.</summary>
         public static void Press(KeyCode key) => pressed.Add(key);
@@ -72,7 +71,6 @@ namespace UnityEngine.InputSystem
         {
             public CallbackContext(InputAction action) => this.action = action;
             public InputAction action { get; }
-            public bool ReadValueAsButton() => action != null && action.IsPressed();
         }
     }
 }

@@ -143,13 +143,6 @@ public struct Vector3
     public override string ToString() => string.Format(CultureInfo.InvariantCulture, "({0:F2}, {1:F2}, {2:F2})", x, y, z);
 }
 
-public struct Vector4
-{
-    public float x, y, z, w;
-    public Vector4(float x, float y, float z, float w) { this.x = x; this.y = y; this.z = z; this.w = w; }
-    public static implicit operator Vector4(Vector3 v) => new(v.x, v.y, v.z, 0f);
-}
-
 public struct Quaternion
 {
     public float x, y, z, w;
@@ -276,54 +269,12 @@ public struct Quaternion
     public override string ToString() => string.Format(CultureInfo.InvariantCulture, "({0:F5}, {1:F5}, {2:F5}, {3:F5})", x, y, z, w);
 }
 
-/// <summary>Unity layout: transforms column vectors; [row, col].</summary>
-public struct Matrix4x4
-{
-    // Held transposed: System.Numerics works on row vectors.
-    private N.Matrix4x4 m;
-    private Matrix4x4(N.Matrix4x4 m) { this.m = m; }
-    public static Matrix4x4 identity => new(N.Matrix4x4.Identity);
-
-    public float this[int row, int col]
-    {
-        get => m[col, row];
-        set => m[col, row] = value;
-    }
-
-    public static Matrix4x4 TRS(Vector3 pos, Quaternion q, Vector3 s) => new(
-        N.Matrix4x4.CreateScale(s.x, s.y, s.z)
-        * N.Matrix4x4.CreateFromQuaternion(new N.Quaternion(q.x, q.y, q.z, q.w))
-        * N.Matrix4x4.CreateTranslation(pos.x, pos.y, pos.z));
-
-    public Matrix4x4 inverse => N.Matrix4x4.Invert(m, out var r) ? new(r) : new(default);
-    public static Matrix4x4 operator *(Matrix4x4 a, Matrix4x4 b) => new(b.m * a.m);
-
-    public Vector3 MultiplyPoint(Vector3 p)
-    {
-        var v = N.Vector4.Transform(new N.Vector4(p.x, p.y, p.z, 1f), m);
-        return new(v.X / v.W, v.Y / v.W, v.Z / v.W);
-    }
-
-    public Vector3 MultiplyPoint3x4(Vector3 p)
-    {
-        var v = N.Vector3.Transform(new N.Vector3(p.x, p.y, p.z), m);
-        return new(v.X, v.Y, v.Z);
-    }
-
-    public Vector3 MultiplyVector(Vector3 p)
-    {
-        var v = N.Vector3.TransformNormal(new N.Vector3(p.x, p.y, p.z), m);
-        return new(v.X, v.Y, v.Z);
-    }
-}
-
 public static class Mathf
 {
     public const float PI = MathF.PI;
     public const float Deg2Rad = MathF.PI / 180f;
     public const float Rad2Deg = 180f / MathF.PI;
     public const float Epsilon = float.Epsilon;
-    public const float Infinity = float.PositiveInfinity;
 
     public static float Abs(float f) => MathF.Abs(f);
     public static int Abs(int i) => Math.Abs(i);
@@ -339,7 +290,6 @@ public static class Mathf
     public static float Clamp01(float v) => Clamp(v, 0f, 1f);
     public static float Lerp(float a, float b, float t) => a + (b - a) * Clamp01(t);
     public static float LerpUnclamped(float a, float b, float t) => a + (b - a) * t;
-    public static float InverseLerp(float a, float b, float v) => a != b ? Clamp01((v - a) / (b - a)) : 0f;
 
     public static float SmoothStep(float from, float to, float t)
     {
@@ -364,29 +314,10 @@ public static class Mathf
     public static float Log(float f) => MathF.Log(f);
     public static float Log(float f, float p) => MathF.Log(f, p);
     public static float Floor(float f) => MathF.Floor(f);
-    public static float Ceil(float f) => MathF.Ceiling(f);
     public static float Round(float f) => MathF.Round(f);
-    public static int FloorToInt(float f) => (int)MathF.Floor(f);
-    public static int CeilToInt(float f) => (int)MathF.Ceiling(f);
-    public static int RoundToInt(float f) => (int)MathF.Round(f);
     /// <summary>1 for zero and positive, -1 otherwise.</summary>
     public static float Sign(float f) => f >= 0f ? 1f : -1f;
-    public static float Repeat(float t, float length) => Clamp(t - MathF.Floor(t / length) * length, 0f, length);
 
-    public static float PingPong(float t, float length)
-    {
-        t = Repeat(t, length * 2f);
-        return length - MathF.Abs(t - length);
-    }
-
-    public static float DeltaAngle(float current, float target)
-    {
-        float d = Repeat(target - current, 360f);
-        return d > 180f ? d - 360f : d;
-    }
-
-    public static bool Approximately(float a, float b)
-        => MathF.Abs(b - a) < MathF.Max(1e-6f * MathF.Max(MathF.Abs(a), MathF.Abs(b)), Epsilon * 8f);
 }
 
 public struct Color
@@ -396,12 +327,7 @@ public struct Color
     public Color(float r, float g, float b) : this(r, g, b, 1f) { }
 
     public static Color white => new(1f, 1f, 1f);
-    public static Color black => new(0f, 0f, 0f);
     public static Color clear => new(0f, 0f, 0f, 0f);
-    public static Color red => new(1f, 0f, 0f);
-    public static Color green => new(0f, 1f, 0f);
-    public static Color blue => new(0f, 0f, 1f);
-    public static Color yellow => new(1f, 0.92156863f, 0.015686275f);
     public static Color gray => new(0.5f, 0.5f, 0.5f);
     public static Color grey => gray;
 
@@ -457,21 +383,12 @@ public struct Bounds
         return new(Mathf.Clamp(p.x, lo.x, hi.x), Mathf.Clamp(p.y, lo.y, hi.y), Mathf.Clamp(p.z, lo.z, hi.z));
     }
 
-    public bool Intersects(Bounds b)
-    {
-        Vector3 lo = min, hi = max, blo = b.min, bhi = b.max;
-        return lo.x <= bhi.x && hi.x >= blo.x && lo.y <= bhi.y && hi.y >= blo.y && lo.z <= bhi.z && hi.z >= blo.z;
-    }
-
-    /// <summary>Grows the size by amount on every axis.</summary>
-    public void Expand(float amount) => extents += Vector3.one * (amount * 0.5f);
 }
 
 public static class Random
 {
-    private static System.Random rng = new();
+    private static readonly System.Random rng = new();
 
-    public static void InitState(int seed) => rng = new System.Random(seed);
     public static float value => (float)rng.NextDouble();
     public static float Range(float min, float max) => min + (max - min) * value;
     /// <summary>max is excluded; min when the range is empty.</summary>
@@ -485,8 +402,6 @@ public static class Random
             return new(r * MathF.Cos(p), r * MathF.Sin(p), z);
         }
     }
-
-    public static Vector3 insideUnitSphere => onUnitSphere * MathF.Cbrt(value);
 
     public static Quaternion rotation
     {

@@ -25,15 +25,6 @@ public struct LayerMask
     /// <summary>Stand-in only: names a layer.</summary>
     public static void SetName(int layer, string name) => names[layer] = name;
     public static string LayerToName(int layer) => (layer >= 0 && layer < 32 ? names[layer] : null) ?? "";
-    public static int NameToLayer(string name) => string.IsNullOrEmpty(name) ? -1 : System.Array.IndexOf(names, name);
-
-    public static int GetMask(params string[] layerNames)
-    {
-        int m = 0;
-        foreach (var n in layerNames)
-            if (NameToLayer(n) is int l && l >= 0) m |= 1 << l;
-        return m;
-    }
 }
 
 public struct RaycastHit
@@ -47,8 +38,6 @@ public struct RaycastHit
 
 public class Rigidbody : Component
 {
-    public bool isKinematic { get; set; }
-    public bool useGravity { get; set; } = true;
     public Vector3 velocity { get; set; }
 }
 

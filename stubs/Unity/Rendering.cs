@@ -31,7 +31,6 @@ namespace UnityEngine
         private int Index(int x, int y) => Mathf.Clamp(y, 0, height - 1) * width + Mathf.Clamp(x, 0, width - 1);
         public void SetPixel(int x, int y, Color color) => pixels[Index(x, y)] = color;
         public Color GetPixel(int x, int y) => pixels[Index(x, y)];
-        public void SetPixels(Color[] colors) => colors.CopyTo(pixels, 0);
         public void Apply() { }
     }
 
@@ -46,7 +45,6 @@ namespace UnityEngine
         public Vector3[] normals { get => (Vector3[])norms.Clone(); set => norms = (Vector3[])value.Clone(); }
         public Vector2[] uv { get => (Vector2[])uvs.Clone(); set => uvs = (Vector2[])value.Clone(); }
         public int[] triangles { get => (int[])tris.Clone(); set => tris = (int[])value.Clone(); }
-        public int vertexCount => verts.Length;
         public Bounds bounds { get; set; }
 
         public void RecalculateBounds()
@@ -132,9 +130,6 @@ namespace UnityEngine
         public void SetColor(string name, Color value) => values[name] = value;
         public Color GetColor(string name) => Get<Color>(name);
         public bool HasProperty(string name) => Declares(name) || values.ContainsKey(name);
-        public void EnableKeyword(string k) => keywords.Add(k);
-        public void DisableKeyword(string k) => keywords.Remove(k);
-        public bool IsKeywordEnabled(string k) => keywords.Contains(k);
 
         /// <summary>The shader's texture properties.</summary>
         public string[] GetTexturePropertyNames()
@@ -157,7 +152,6 @@ namespace UnityEngine
         private Material[] mats = Array.Empty<Material>();
 
         public bool enabled { get; set; } = true;
-        public int sortingOrder { get; set; }
         public Material sharedMaterial
         {
             get => mats.Length > 0 ? mats[0] : null;
@@ -168,7 +162,6 @@ namespace UnityEngine
             }
         }
         public Material material { get => sharedMaterial; set => sharedMaterial = value; }
-        public Material[] sharedMaterials { get => (Material[])mats.Clone(); set => mats = (Material[])value.Clone(); }
 
         internal virtual Mesh SourceMesh
         {
@@ -220,7 +213,6 @@ namespace UnityEngine
     {
         public Mesh sharedMesh { get; set; }
         public Transform[] bones { get; set; } = Array.Empty<Transform>();
-        public Transform rootBone { get; set; }
         internal override Mesh SourceMesh => sharedMesh;
     }
 
@@ -231,8 +223,6 @@ namespace UnityEngine
         public float fieldOfView { get; set; } = 60f;
         public float depth { get; set; }
         public int cullingMask { get; set; } = -1;
-        public float nearClipPlane { get; set; } = 0.01f;
-        public float farClipPlane { get; set; } = 1000f;
         public int pixelWidth { get; set; } = 1920;
         public int pixelHeight { get; set; } = 1080;
         public float aspect { get => aspectSet ?? (float)pixelWidth / pixelHeight; set => aspectSet = value; }
@@ -271,12 +261,6 @@ namespace UnityEngine
             var v = WorldToViewportPoint(p);
             return new Vector3(v.x * pixelWidth, v.y * pixelHeight, v.z);
         }
-
-        public Vector3 ViewportToWorldPoint(Vector3 v)
-        {
-            float t = TanHalf;
-            return transform.position + transform.rotation * new Vector3((v.x - 0.5f) * 2f * t * aspect * v.z, (v.y - 0.5f) * 2f * t * v.z, v.z);
-        }
     }
 
     public class AnimationClip : Object
@@ -308,8 +292,6 @@ namespace UnityEngine
         }
 
         public bool IsPlaying(string name) => name != null && playing == name && Time.time - start < Clip(name).length;
-        public bool isPlaying => IsPlaying(playing);
-        public void Stop() => playing = null;
     }
 
     public class AudioClip : Object
@@ -330,13 +312,6 @@ namespace UnityEngine
         {
             int at = offsetSamples * channels;
             Array.Copy(data, 0, this.data, at, Math.Min(data.Length, this.data.Length - at));
-            return true;
-        }
-
-        public bool GetData(float[] data, int offsetSamples)
-        {
-            int at = offsetSamples * channels;
-            Array.Copy(this.data, at, data, 0, Math.Min(data.Length, this.data.Length - at));
             return true;
         }
     }
