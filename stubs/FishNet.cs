@@ -102,5 +102,7 @@ namespace FishNet.Managing.Object
             }
             prefabs.Add(networkObject);
         }
+
+        public NetworkObject GetObject(bool asServer, int id) => prefabs[id];
     }
 }
