@@ -36,7 +36,6 @@ public class Object
 
     /// <summary>Takes effect at the end of the frame.</summary>
     public static void Destroy(Object o) { if (!Dead(o)) doomed.Add(o); }
-    public static void Destroy(Object o, float t) => Destroy(o);
 
     public static void DestroyImmediate(Object o)
     {
@@ -69,7 +68,6 @@ public class Object
         if (go != null) go.transform.root.gameObject.Kept = true;
     }
 
-    public static T Instantiate<T>(T original) where T : Object => Instantiate(original, null);
     public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation) where T : Object
     {
         var copy = Instantiate(original, null);
@@ -143,12 +141,6 @@ public class Object
             }
     }
 
-    public static T FindObjectOfType<T>() where T : Object
-    {
-        foreach (var go in GameObject.All)
-            if (go.activeInHierarchy && go.GetComponent<T>() is T found) return found;
-        return null;
-    }
 }
 
 public sealed class GameObject : Object
@@ -166,13 +158,12 @@ public sealed class GameObject : Object
     public bool activeInHierarchy => activeSelf && (transform.Parent == null || transform.Parent.gameObject.activeInHierarchy);
 
     public GameObject() : this("New Game Object") { }
-    public GameObject(string name, params Type[] components)
+    public GameObject(string name)
     {
         this.name = name;
         All.Add(this);
         transform = new Transform();
         Attach(transform);
-        foreach (var t in components) AddComponent(t);
     }
 
     private void Attach(Component c)
@@ -203,7 +194,6 @@ public sealed class GameObject : Object
         foreach (var c in Components) if (c is T t) return t;
         return default;
     }
-    public Component GetComponent(Type type) => Components.Find(type.IsInstanceOfType);
     public T[] GetComponents<T>() => Components.FindAll(c => c is T).ConvertAll(c => (T)(object)c).ToArray();
     public bool TryGetComponent<T>(out T component) => (component = GetComponent<T>()) != null;
 
@@ -242,7 +232,6 @@ public class Component : Object
     public string tag { get => gameObject.tag; set => gameObject.tag = value; }
     public bool CompareTag(string t) => gameObject.CompareTag(t);
     public T GetComponent<T>() => gameObject.GetComponent<T>();
-    public Component GetComponent(Type type) => gameObject.GetComponent(type);
     public T[] GetComponents<T>() => gameObject.GetComponents<T>();
     public bool TryGetComponent<T>(out T component) => gameObject.TryGetComponent(out component);
     public T GetComponentInChildren<T>(bool includeInactive = false) => gameObject.GetComponentInChildren<T>(includeInactive);
@@ -319,26 +308,15 @@ public class Transform : Component, IEnumerable
         get => Parent == null ? localRotation : Parent.rotation * localRotation;
         set => localRotation = Parent == null ? value : Quaternion.Inverse(Parent.rotation) * value;
     }
-    public Vector3 eulerAngles { get => rotation.eulerAngles; set => rotation = Quaternion.Euler(value); }
     public Vector3 lossyScale => Parent == null ? localScale : Vector3.Scale(Parent.lossyScale, localScale);
     public Vector3 right => rotation * Vector3.right;
     public Vector3 up => rotation * Vector3.up;
     public Vector3 forward { get => rotation * Vector3.forward; set => rotation = Quaternion.LookRotation(value); }
 
-    public Vector3 TransformVector(Vector3 v)
-    {
-        var local = localRotation * Vector3.Scale(localScale, v);
-        return Parent == null ? local : Parent.TransformVector(local);
-    }
     public Vector3 TransformPoint(Vector3 p)
     {
         var local = localPosition + localRotation * Vector3.Scale(localScale, p);
         return Parent == null ? local : Parent.TransformPoint(local);
-    }
-    public Vector3 InverseTransformVector(Vector3 v)
-    {
-        var inParent = Parent == null ? v : Parent.InverseTransformVector(v);
-        return Unscale(Quaternion.Inverse(localRotation) * inParent);
     }
     public Vector3 InverseTransformPoint(Vector3 p)
     {
@@ -346,8 +324,6 @@ public class Transform : Component, IEnumerable
         return Unscale(Quaternion.Inverse(localRotation) * (inParent - localPosition));
     }
     private Vector3 Unscale(Vector3 v) => new(v.x / localScale.x, v.y / localScale.y, v.z / localScale.z);
-    public void Rotate(Vector3 euler) => localRotation *= Quaternion.Euler(euler);
-    public void Rotate(Vector3 axis, float angle) => localRotation *= Quaternion.AngleAxis(angle, axis);
 }
 
 public static class Time
@@ -365,13 +341,6 @@ public static class Time
         deltaTime = unscaledDeltaTime = dt;
         frameCount++;
     }
-}
-
-public static class Debug
-{
-    public static void Log(object message) => Console.WriteLine(message);
-    public static void LogWarning(object message) => Console.WriteLine(message);
-    public static void LogError(object message) => Console.Error.WriteLine(message);
 }
 
 /// <summary>Calls a behaviour's Awake, Start, Update, LateUpdate and OnDestroy by name, as the engine does.</summary>

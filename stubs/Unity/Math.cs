@@ -1,7 +1,6 @@
 // Stand-in for the Unity engine (UnityEngine): math types with Unity's semantics (left-handed, y up, degrees).
 using System;
 using System.Globalization;
-using System.Linq;
 using N = System.Numerics;
 
 namespace UnityEngine;
@@ -189,36 +188,6 @@ public struct Quaternion
     /// <summary>Rotates z degrees about z, then x about x, then y about y.</summary>
     public static Quaternion Euler(float x, float y, float z)
         => AngleAxis(y, Vector3.up) * AngleAxis(x, Vector3.right) * AngleAxis(z, Vector3.forward);
-    public static Quaternion Euler(Vector3 e) => Euler(e.x, e.y, e.z);
-
-    /// <summary>Degrees in 0..360, in Euler's order.</summary>
-    public Vector3 eulerAngles
-    {
-        get
-        {
-            var q = normalized;
-            float m12 = 2f * (q.y * q.z - q.w * q.x), ex, ey, ez;
-            ex = MathF.Asin(Math.Clamp(-m12, -1f, 1f));
-            if (MathF.Abs(m12) < 0.99999f)
-            {
-                ey = MathF.Atan2(2f * (q.x * q.z + q.w * q.y), 1f - 2f * (q.x * q.x + q.y * q.y));
-                ez = MathF.Atan2(2f * (q.x * q.y + q.w * q.z), 1f - 2f * (q.x * q.x + q.z * q.z));
-            }
-            else
-            {
-                ey = MathF.Atan2(-2f * (q.x * q.z - q.w * q.y), 1f - 2f * (q.y * q.y + q.z * q.z));
-                ez = 0f;
-            }
-            return new(Wrap(ex * Mathf.Rad2Deg), Wrap(ey * Mathf.Rad2Deg), Wrap(ez * Mathf.Rad2Deg));
-        }
-        set => this = Euler(value);
-    }
-
-    private static float Wrap(float a)
-    {
-        a %= 360f;
-        return a < 0f ? a + 360f : a + 0f; // + 0f turns -0 into 0
-    }
 
     public static Quaternion LookRotation(Vector3 forward) => LookRotation(forward, Vector3.up);
 
@@ -248,7 +217,6 @@ public struct Quaternion
 
     /// <summary>Takes the shorter way round.</summary>
     public static Quaternion SlerpUnclamped(Quaternion a, Quaternion b, float t) => Of(N.Quaternion.Slerp(a.Num(), b.Num(), t));
-    public static Quaternion Lerp(Quaternion a, Quaternion b, float t) => Of(N.Quaternion.Lerp(a.Num(), b.Num(), Mathf.Clamp01(t)));
     private N.Quaternion Num() => new(x, y, z, w);
     private static Quaternion Of(N.Quaternion q) => new Quaternion(q.X, q.Y, q.Z, q.W).normalized;
 
@@ -256,12 +224,6 @@ public struct Quaternion
     {
         float d = MathF.Min(MathF.Abs(Dot(a, b)), 1f);
         return d > 0.999999f ? 0f : MathF.Acos(d) * 2f * Mathf.Rad2Deg;
-    }
-
-    public static Quaternion RotateTowards(Quaternion from, Quaternion to, float maxDegreesDelta)
-    {
-        float a = Angle(from, to);
-        return a == 0f ? to : SlerpUnclamped(from, to, MathF.Min(1f, maxDegreesDelta / a));
     }
 
     public override bool Equals(object? other) => other is Quaternion o && x == o.x && y == o.y && z == o.z && w == o.w;
@@ -282,14 +244,11 @@ public static class Mathf
     public static int Min(int a, int b) => a < b ? a : b;
     public static float Max(float a, float b) => a > b ? a : b;
     public static int Max(int a, int b) => a > b ? a : b;
-    public static float Min(params float[] v) => v.Length == 0 ? 0f : v.Min();
-    public static float Max(params float[] v) => v.Length == 0 ? 0f : v.Max();
 
     public static float Clamp(float v, float min, float max) => v < min ? min : v > max ? max : v;
     public static int Clamp(int v, int min, int max) => v < min ? min : v > max ? max : v;
     public static float Clamp01(float v) => Clamp(v, 0f, 1f);
     public static float Lerp(float a, float b, float t) => a + (b - a) * Clamp01(t);
-    public static float LerpUnclamped(float a, float b, float t) => a + (b - a) * t;
 
     public static float SmoothStep(float from, float to, float t)
     {
@@ -304,17 +263,7 @@ public static class Mathf
     public static float Sin(float f) => MathF.Sin(f);
     public static float Cos(float f) => MathF.Cos(f);
     public static float Tan(float f) => MathF.Tan(f);
-    public static float Asin(float f) => MathF.Asin(f);
-    public static float Acos(float f) => MathF.Acos(f);
-    public static float Atan(float f) => MathF.Atan(f);
-    public static float Atan2(float y, float x) => MathF.Atan2(y, x);
     public static float Sqrt(float f) => MathF.Sqrt(f);
-    public static float Pow(float f, float p) => MathF.Pow(f, p);
-    public static float Exp(float p) => MathF.Exp(p);
-    public static float Log(float f) => MathF.Log(f);
-    public static float Log(float f, float p) => MathF.Log(f, p);
-    public static float Floor(float f) => MathF.Floor(f);
-    public static float Round(float f) => MathF.Round(f);
     /// <summary>1 for zero and positive, -1 otherwise.</summary>
     public static float Sign(float f) => f >= 0f ? 1f : -1f;
 

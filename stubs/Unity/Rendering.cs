@@ -30,7 +30,6 @@ namespace UnityEngine
         // Coordinates are clamped to the edge.
         private int Index(int x, int y) => Mathf.Clamp(y, 0, height - 1) * width + Mathf.Clamp(x, 0, width - 1);
         public void SetPixel(int x, int y, Color color) => pixels[Index(x, y)] = color;
-        public Color GetPixel(int x, int y) => pixels[Index(x, y)];
         public void Apply() { }
     }
 
@@ -126,7 +125,6 @@ namespace UnityEngine
         public void SetTexture(string name, Texture value) => values[name] = value;
         public Texture GetTexture(string name) => Get<Texture>(name);
         public void SetFloat(string name, float value) => values[name] = value;
-        public float GetFloat(string name) => Get<float>(name);
         public void SetColor(string name, Color value) => values[name] = value;
         public Color GetColor(string name) => Get<Color>(name);
         public bool HasProperty(string name) => Declares(name) || values.ContainsKey(name);
