@@ -71,7 +71,7 @@ public class Object
     public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation) where T : Object
     {
         var copy = Instantiate(original, null);
-        var t = copy as Transform ?? (copy as GameObject)?.transform ?? (copy as Component)!.transform;
+        var t = (copy as GameObject)?.transform ?? ((Component)(Object)copy).transform;
         t.position = position;
         t.rotation = rotation;
         return copy;
