@@ -33,7 +33,6 @@ public struct RaycastHit
     public float distance;
     public Collider collider;
     public Transform transform => collider != null ? collider.transform : null;
-    public Rigidbody rigidbody => collider != null ? collider.attachedRigidbody : null;
 }
 
 public class Rigidbody : Component
@@ -138,45 +137,6 @@ public class BoxCollider : Collider
     }
 }
 
-public class SphereCollider : Collider
-{
-    public Vector3 center { get; set; }
-    public float radius { get; set; } = 0.5f;
-
-    private Vector3 Center => transform.TransformPoint(center);
-    private float Radius
-    {
-        get
-        {
-            var s = transform.lossyScale;
-            return radius * Mathf.Max(Mathf.Abs(s.x), Mathf.Max(Mathf.Abs(s.y), Mathf.Abs(s.z)));
-        }
-    }
-
-    public override Bounds bounds => new Bounds(Center, Vector3.one * (2f * Radius));
-
-    public override Vector3 ClosestPoint(Vector3 p)
-    {
-        Vector3 c = Center, d = p - c;
-        float r = Radius;
-        return d.sqrMagnitude <= r * r ? p : c + d.normalized * r;
-    }
-
-    internal override bool RayTest(Vector3 origin, Vector3 dir, out float distance, out Vector3 normal)
-    {
-        distance = 0f;
-        normal = default;
-        Vector3 c = Center, m = origin - c;
-        float r = Radius, b = Vector3.Dot(m, dir), q = m.sqrMagnitude - r * r;
-        if (q <= 0f || b > 0f) return false;
-        float disc = b * b - q;
-        if (disc < 0f) return false;
-        distance = -b - Mathf.Sqrt(disc);
-        normal = (origin + dir * distance - c).normalized;
-        return true;
-    }
-}
-
 public static class Physics
 {
     public const int DefaultRaycastLayers = ~4;
@@ -217,11 +177,7 @@ public static class Physics
 
     public static bool Linecast(Vector3 start, Vector3 end, int layerMask = DefaultRaycastLayers,
         QueryTriggerInteraction query = QueryTriggerInteraction.UseGlobal)
-        => Linecast(start, end, out _, layerMask, query);
-
-    public static bool Linecast(Vector3 start, Vector3 end, out RaycastHit hitInfo, int layerMask = DefaultRaycastLayers,
-        QueryTriggerInteraction query = QueryTriggerInteraction.UseGlobal)
-        => Raycast(start, end - start, out hitInfo, (end - start).magnitude, layerMask, query);
+        => Raycast(start, end - start, (end - start).magnitude, layerMask, query);
 
     public static int OverlapSphereNonAlloc(Vector3 position, float radius, Collider[] results, int layerMask = AllLayers,
         QueryTriggerInteraction query = QueryTriggerInteraction.UseGlobal)

@@ -98,10 +98,8 @@ namespace UnityEngine
     public class Material : Object
     {
         private readonly Dictionary<string, object> values = new();
-        private readonly HashSet<string> keywords = new();
 
         public Shader shader { get; set; }
-        public int renderQueue { get; set; } = 2000;
 
         public Material(Shader shader) => this.shader = shader;
 
@@ -109,9 +107,7 @@ namespace UnityEngine
         {
             shader = source.shader;
             name = source.name;
-            renderQueue = source.renderQueue;
             values = new(source.values);
-            keywords = new(source.keywords);
         }
 
         private bool Declares(string p) => shader != null && shader.FindPropertyIndex(p) >= 0;
