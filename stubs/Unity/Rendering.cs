@@ -143,18 +143,8 @@ namespace UnityEngine
 
     public class Renderer : Component
     {
-        private Material[] mats = Array.Empty<Material>();
-
         public bool enabled { get; set; } = true;
-        public Material sharedMaterial
-        {
-            get => mats.Length > 0 ? mats[0] : null;
-            set
-            {
-                if (mats.Length == 0) mats = new Material[1];
-                mats[0] = value;
-            }
-        }
+        public Material sharedMaterial { get; set; }
         public Material material { get => sharedMaterial; set => sharedMaterial = value; }
 
         internal virtual Mesh SourceMesh
@@ -206,20 +196,17 @@ namespace UnityEngine
     public class SkinnedMeshRenderer : Renderer
     {
         public Mesh sharedMesh { get; set; }
-        public Transform[] bones { get; set; } = Array.Empty<Transform>();
         internal override Mesh SourceMesh => sharedMesh;
     }
 
     public class Camera : Behaviour
     {
-        private float? aspectSet;
-
         public float fieldOfView { get; set; } = 60f;
         public float depth { get; set; }
         public int cullingMask { get; set; } = -1;
-        public int pixelWidth { get; set; } = 1920;
-        public int pixelHeight { get; set; } = 1080;
-        public float aspect { get => aspectSet ?? (float)pixelWidth / pixelHeight; set => aspectSet = value; }
+        public int pixelWidth => 1920;
+        public int pixelHeight => 1080;
+        public float aspect => (float)pixelWidth / pixelHeight;
 
         private static IEnumerable<Camera> Live()
         {
@@ -295,7 +282,6 @@ namespace UnityEngine
         public int samples { get; private set; }
         public int channels { get; private set; }
         public int frequency { get; private set; }
-        public float length => (float)samples / frequency;
 
         private AudioClip() { }
 
@@ -312,14 +298,9 @@ namespace UnityEngine
 
     public class AudioSource : Behaviour
     {
-        /// <summary>Stand-in only, as nothing is heard: each sound started (PlayClipAtPoint, Play, PlayOneShot).</summary>
+        /// <summary>Stand-in only, as nothing is heard: each sound played.</summary>
         public static readonly List<(AudioClip clip, Vector3 position, float volume)> Played = new();
 
-        public AudioClip clip { get; set; }
-        public float volume { get; set; } = 1f;
-
         public static void PlayClipAtPoint(AudioClip clip, Vector3 position, float volume = 1f) => Played.Add((clip, position, volume));
-        public void Play() => Played.Add((clip, transform.position, volume));
-        public void PlayOneShot(AudioClip clip, float volumeScale = 1f) => Played.Add((clip, transform.position, volume * volumeScale));
     }
 }
