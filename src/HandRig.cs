@@ -203,7 +203,11 @@ namespace ZalraFen
                 }
                 else
                 {
-                    // The animation wrote a fresh pose, so it becomes the new base.
+                    // The animation wrote a fresh pose, so it becomes the new base. A hand seen for
+                    // the first time drops the poses of hands that are gone.
+                    if (!baseHand.ContainsKey(hand))
+                        foreach (var gone in new List<Transform>(baseHand.Keys))
+                            if (gone == null) { baseHand.Remove(gone); lastHand.Remove(gone); }
                     baseHand[hand] = (hand.localPosition, hand.localRotation);
                 }
 
