@@ -65,12 +65,12 @@ internal static class Assets
     }
 
     /// <summary>
-    /// A copy of fabric with texture in every texture slot and the given metallic and smoothness
+    /// A copy of baseMaterial with texture in every texture slot and the given metallic and smoothness
     /// where the shader has them.
     /// </summary>
-    public static Material Retexture(Material fabric, Texture texture, float metallic, float smoothness)
+    public static Material Retexture(Material baseMaterial, Texture texture, float metallic, float smoothness)
     {
-        var m = new Material(fabric);
+        var m = new Material(baseMaterial);
         foreach (var p in m.GetTexturePropertyNames()) m.SetTexture(p, texture);
         if (m.HasProperty("_Metallic")) m.SetFloat("_Metallic", metallic);
         foreach (var p in new[] { "_Smoothness", "_Glossiness" })

@@ -70,9 +70,9 @@ internal static class SteelBallItem
         // Searches down from 240 to 121 for the first unused id. With 240 and 239 taken, the balls
         // get 238.
         for (var candidate = PreferredId; candidate > 120; candidate--)
-            if (!items.ContainsKey((byte)candidate))
+            if (!items.ContainsKey(candidate))
             {
-                Id = (byte)candidate;
+                Id = candidate;
                 break;
             }
 
@@ -121,7 +121,7 @@ internal static class SteelBallItem
         // The mesh's width in its own units is taken as its diameter. The dropped-ball scale below
         // depends on it.
         var ballSize = ball.bounds.size.x;
-        Material? fabric = null;
+        Material? baseMaterial = null;
         var renderers = SteelBallItem.renderers(m) ?? new List<Renderer>();
         var skins = skinRenderers(m) ?? new List<Renderer>();
         var found = new StringBuilder("Steel balls base renderers:");
@@ -131,7 +131,7 @@ internal static class SteelBallItem
             // Hand meshes and particles are left alone, so the hands stay visible.
             if (r.name.StartsWith("Hands") || r is ParticleSystemRenderer) continue;
             // The first other material becomes the base of the ball material.
-            if (fabric == null && r.sharedMaterial != null) fabric = r.sharedMaterial;
+            if (baseMaterial == null && r.sharedMaterial != null) baseMaterial = r.sharedMaterial;
             if (r is SkinnedMeshRenderer skin)
             {
                 // the knuckles' own mesh is hidden
@@ -144,25 +144,25 @@ internal static class SteelBallItem
             }
         }
         Plugin.Log.LogInfo(found.ToString());
-        if (fabric != null)
+        if (baseMaterial != null)
         {
-            var props = new StringBuilder($"Ball material from {fabric.name} ({fabric.shader.name}) textures:");
-            foreach (var p in fabric.GetTexturePropertyNames()) props.Append(' ').Append(p);
+            var props = new StringBuilder($"Ball material from {baseMaterial.name} ({baseMaterial.shader.name}) textures:");
+            foreach (var p in baseMaterial.GetTexturePropertyNames()) props.Append(' ').Append(p);
             props.Append("; all:");
-            for (var i = 0; i < fabric.shader.GetPropertyCount(); i++)
-                props.Append(' ').Append(fabric.shader.GetPropertyName(i)).Append('(').Append(fabric.shader.GetPropertyType(i)).Append(')');
+            for (var i = 0; i < baseMaterial.shader.GetPropertyCount(); i++)
+                props.Append(' ').Append(baseMaterial.shader.GetPropertyName(i)).Append('(').Append(baseMaterial.shader.GetPropertyType(i)).Append(')');
             Plugin.Log.LogInfo(props.ToString());
         }
         // Without a base material, a plain URP Lit material carries the ball texture.
-        BallMaterial = fabric == null
+        BallMaterial = baseMaterial == null
             ? new Material(Shader.Find("Universal Render Pipeline/Lit")) { mainTexture = Assets.BallTexture }
-            : Assets.Retexture(fabric, Assets.BallTexture, 0.85f, 0.3f);
+            : Assets.Retexture(baseMaterial, Assets.BallTexture, 0.85f, 0.3f);
         BallMaterial.name = "HSB_SteelBall";
 
-        var knuckles = hands(m);
+        var hands = SteelBallItem.hands(m);
         for (var side = 0; side < 2; side++)
         {
-            var hand = knuckles != null && side < knuckles.Length ? knuckles[side] : null;
+            var hand = hands != null && side < hands.Length ? hands[side] : null;
             if (hand == null) { Plugin.Log.LogError($"Steel balls: knuckles have no hand {side}"); continue; }
 
             // a pivot on the hand, the ball a child of it
@@ -222,9 +222,9 @@ internal static class SteelBallItem
     /// </summary>
     public static MeshRenderer? HeldBall(Melee m, int side)
     {
-        var knuckles = hands(m);
-        if (knuckles == null || side >= knuckles.Length || knuckles[side] == null) return null;
-        var t = knuckles[side].Find("HSB_HeldBallPivot" + side + "/HSB_HeldBall" + side);
+        var hands = SteelBallItem.hands(m);
+        if (hands == null || side >= hands.Length || hands[side] == null) return null;
+        var t = hands[side].Find("HSB_HeldBallPivot" + side + "/" + HeldBallName + side);
         return t != null ? t.GetComponent<MeshRenderer>() : null;
     }
 
