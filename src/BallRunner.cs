@@ -12,11 +12,7 @@ internal class BallRunner : MonoBehaviour
     public static BallRunner Instance;
 
     // Test toggle: counts the charge as held without the button.
-    public static bool ForceChargeHeld
-    {
-        get => forceChargeHeld;
-        set => forceChargeHeld = value;
-    }
+    public static bool ForceChargeHeld { get; set; }
 
     // Pose-test hook: when set, throws fly here instead of picking a target.
     internal static Vector3? TestAimPoint;
@@ -402,8 +398,6 @@ internal class BallRunner : MonoBehaviour
 
     // A golden test throw counts as charged until this time.
     private static float forceChargeUntil;
-    // Backs ForceChargeHeld.
-    private static bool forceChargeHeld;
     // The test throw's press, cancelled on a later frame.
     private static Melee cancelThrow;
     private Melee cancelNext;
@@ -480,13 +474,13 @@ internal class BallRunner : MonoBehaviour
               .Append($" enabled {ball.enabled} visible {ball.isVisible} layer {LayerMask.LayerToName(ball.gameObject.layer)}")
               .Append(" mat " + (bm != null ? bm.name : "-") + " colors " + (bm != null && bm.HasProperty("_Colors") && bm.GetTexture("_Colors") != null ? bm.GetTexture("_Colors").name : "-"));
             // Each fingertip's distance from the ball and its viewport spot.
-            string finger = side == 0 ? "r_" : "l_";
-            foreach (string f in new[] { "index", "middle", "ring", "pinky", "thumb" })
+            string prefix = side == 0 ? "r_" : "l_";
+            foreach (string finger in new[] { "index", "middle", "ring", "pinky", "thumb" })
             {
-                var chain = hand.Find($"{finger}{f}_low/{finger}{f}_mid/{finger}{f}_tip/{finger}{f}_tip_end");
-                if (chain == null) continue;
-                Vector3 knuckle = cam != null ? cam.WorldToViewportPoint(chain.position) : default;
-                sb.Append($" {f} {Vector3.Distance(chain.position, ball.transform.position):F3}@({knuckle.x:F2},{knuckle.y:F2})");
+                var tip = hand.Find($"{prefix}{finger}_low/{prefix}{finger}_mid/{prefix}{finger}_tip/{prefix}{finger}_tip_end");
+                if (tip == null) continue;
+                Vector3 tipOnScreen = cam != null ? cam.WorldToViewportPoint(tip.position) : default;
+                sb.Append($" {finger} {Vector3.Distance(tip.position, ball.transform.position):F3}@({tipOnScreen.x:F2},{tipOnScreen.y:F2})");
             }
         }
         // Every camera and whether it renders the ball's layer.
@@ -556,8 +550,7 @@ internal class BallRunner : MonoBehaviour
             if (Alive(f.target, out _, out _))
             {
                 // Where the target is, not where the throw thought it was.
-                Vector3? measured = f.target.TransformPoint(f.aimLocal);
-                Vector3 aim = measured.Value;
+                Vector3 aim = f.target.TransformPoint(f.aimLocal);
                 if (f.hasLast && dt > 0f)
                     f.targetVel = Vector3.Lerp(f.targetVel, (aim - f.lastSpot) / dt, 0.35f);
                 else f.targetVel = Vector3.zero;
@@ -590,10 +583,10 @@ internal class BallRunner : MonoBehaviour
             if (f.time > maxTime) f.returning = true;
         }
 
-        Vector3 from = pos, to = f.vel * dt;
+        Vector3 from = pos, step = f.vel * dt;
         // The ray reaches 0.06 m past this frame's travel, so a surface just beyond the step still
         // bounces the ball. A returning ball never bounces and passes through walls.
-        if (!f.returning && Physics.Raycast(pos, to.normalized, out var wall, to.magnitude + 0.06f, WallMask, QueryTriggerInteraction.Ignore))
+        if (!f.returning && Physics.Raycast(pos, step.normalized, out var wall, step.magnitude + 0.06f, WallMask, QueryTriggerInteraction.Ignore))
         {
             f.vel = Vector3.Reflect(f.vel, wall.normal) * 0.85f;
             // Restarting 0.07 m off the surface keeps next frame's ray from starting inside the
@@ -606,7 +599,7 @@ internal class BallRunner : MonoBehaviour
             Fx.WaveAt(wall.point + wall.normal * 0.05f, f.charged ? 0.65f : 0.4f, f.charged ? Fx.Gold : Fx.Pale);
             Fx.PlayBounce(wall.point, 0.6f);
         }
-        else pos += to;
+        else pos += step;
 
         f.go.transform.position = pos;
         // The ball grows from its held size to its thrown size over the first 0.2 s.
@@ -657,7 +650,7 @@ internal class BallRunner : MonoBehaviour
     {
         float radius = HitRadius(f.charged);
         int n = Physics.OverlapCapsuleNonAlloc(from, to, radius, overlap, HitMask, QueryTriggerInteraction.Collide);
-        Vector3 aloft = f.vel.normalized;
+        Vector3 dir = f.vel.normalized;
         for (int i = 0; i < n; i++)
         {
             var col = overlap[i];
@@ -677,7 +670,7 @@ internal class BallRunner : MonoBehaviour
                 if (f.hit.Add(npc != null ? npc : (UnityEngine.Object)col.transform))
                 {
                     LastNpcHit = Time.time;
-                    DazedUtils.PlayDeadPlayerHitEffects(point, aloft, Damage(f), f.holder, true);
+                    DazedUtils.PlayDeadPlayerHitEffects(point, dir, Damage(f), f.holder, true);
                     Fx.PlayBounce(point, 0.8f);
                 }
             }
