@@ -191,7 +191,7 @@ namespace ZalraFen
                 // exactly what this rig wrote last frame, meaning the animation did not write a
                 // new pose. Otherwise the offsets below would pile up frame after frame. `&&`
                 // binds tighter than `||`, so the inspect case only needs a known base.
-                if ((inspectPlaying | inspecting) && baseHand.ContainsKey(hand)
+                if ((inspectPlaying || inspecting) && baseHand.ContainsKey(hand)
                     || lastHand.TryGetValue(hand, out var last)
                        && (hand.localPosition - last.Item1).sqrMagnitude < 1e-12f
                        && Quaternion.Angle(hand.localRotation, last.Item2) < 0.01f
@@ -272,7 +272,7 @@ namespace ZalraFen
 
                 float unit = Mathf.Max(1e-5f, hand.lossyScale.x);
                 // Hand world scale 0.025 gives scale 1. Every size below is multiplied by it. The
-                // Max above keeps the division at 253 finite.
+                // Max above keeps the pivot's scale below, which divides by unit, finite.
                 float scale = unit / 0.025f;
                 var middle = hand.Find(side == 0 ? "r_middle_low" : "l_middle_low");
                 var along = middle != null ? middle.position - hand.position : hand.rotation * Vector3.up * (0.118f * scale);
@@ -304,7 +304,7 @@ namespace ZalraFen
                 var toBall = view != null ? (centre - view.transform.position).normalized : cam.forward;
                 var look = view != null ? view.transform.forward : cam.forward;
                 // The view direction with its part along the line to the ball removed. It is zero
-                // when looking straight at the ball, hence the fallback at 252.
+                // when looking straight at the ball, hence the fallback below.
                 var up = look - toBall * Vector3.Dot(look, toBall);
                 // Squash is the cosine between the view and the ball, kept to 0.5–1, and only for
                 // the local client. Other players' balls stay round.
@@ -436,8 +436,8 @@ namespace ZalraFen
                 var chain = chains[f];
                 var thick = f == 0 ? ThumbThick : FingerThick;
                 // Every finger bone goes back to its rest pose before the curl is laid over it.
-                for (int r7 = 0; r7 < 3; r7++)
-                    if (Rest.TryGetValue(chain[r7].name, out var rest)) chain[r7].localRotation = rest;
+                for (int j = 0; j < 3; j++)
+                    if (Rest.TryGetValue(chain[j].name, out var rest)) chain[j].localRotation = rest;
                 for (int j = 0; j < 3; j++)
                 {
                     var bone = chain[j];
